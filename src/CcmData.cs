@@ -5,8 +5,8 @@ namespace RalvaVik.DataAccess
     public class CcmData
     {
         /// <summary>
-        /// Always returns null, so callers must treat the result as unknown; the connection and
-        /// query run only for their side effects and any exception they throw.
+        /// True when the firmware's AllowedControlModes include 1, Client Control Mode; any
+        /// exception from the connection or the query reaches the caller.
         /// </summary>
         public static bool? IsCcmAllowed
         {
@@ -23,17 +23,19 @@ namespace RalvaVik.DataAccess
                 };
 
                 string query = "SELECT * FROM IPS_HostBasedSetupService WHERE Name='Intel(r) AMT Host Based Setup Service'";
-                // Each allowed mode is read and discarded.
+                // In AllowedControlModes, 1 is Client Control Mode and 2 Admin Control Mode.
+                bool allowed = false;
                 System.Collections.IEnumerator e = LSAuserAndPasswdWsmanobj.NewReference(query).Get().GetProperty("AllowedControlModes").GetEnumerator();
                 while (e.MoveNext())
                 {
                     Object valCheck = e.Current;
+                    if (valCheck.ToString() == "1") allowed = true;
                 }
 
                 // Close runs only when nothing above throws.
                 LSAuserAndPasswdWsmanobj.Close();
 
-                return null;
+                return allowed;
             }
         }
     }

@@ -153,10 +153,6 @@ namespace RalvaVik.DataAccess.MeData
                  else
                  {
                      Decimal.TryParse(string.Format("{0}.{1}", major, minor), out VersionCache);
-                     decimal vercache = major;
-                     vercache = minor;
-                     vercache = vercache / 10;
-                     VersionCache += vercache;
                  }
              }
           
@@ -181,6 +177,14 @@ namespace RalvaVik.DataAccess.MeData
         public decimal GetVersion()
         {
             return VersionCache;
+        }
+
+        /// <summary>
+        /// The firmware's local system account as { user, password }.
+        /// </summary>
+        public string[] LocalSystemAccount
+        {
+            get { return MeInfo.GetLocalSystemAccount(); }
         }
 
         public static Guid WGGD = new Guid(0x05B79A6F, 0x4628, 0x4D7F, 0x89, 0x9D, 0xA9, 0x15, 0x14, 0xCB, 0x32, 0xAB);

@@ -1,0 +1,12 @@
+namespace RalvaVik.DataAccess.MeData
+{
+    public class AmthiClientConnection
+    {
+        readonly HeciWrapper heci;
+
+        public AmthiClientConnection(HeciWrapper heci)
+        {
+            this.heci = heci;
+        }
+    }
+}

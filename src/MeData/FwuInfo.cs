@@ -1,0 +1,12 @@
+namespace RalvaVik.DataAccess.MeData
+{
+    public class FwuInfo
+    {
+        readonly HeciWrapper heci;
+
+        public FwuInfo(HeciWrapper heci)
+        {
+            this.heci = heci;
+        }
+    }
+}
