@@ -31,7 +31,6 @@ static int connect_firmware(int timeout)
     address.sin_port = htons(FIRMWARE_PORT);
     address.sin_addr.s_addr = htonl(INADDR_LOOPBACK);
     setsockopt(s, SOL_SOCKET, SO_SNDTIMEO, &limit, sizeof limit);
-    setsockopt(s, SOL_SOCKET, SO_RCVTIMEO, &limit, sizeof limit);
     if (s >= 0 && connect(s, (struct sockaddr *) &address, sizeof address) != 0)
     {
         close(s);
