@@ -177,6 +177,8 @@ namespace RalvaVik.DataAccess.Stubs
             {
                 if (!Authorized(context.Request))
                 {
+                    // The client answers the challenge on a new connection.
+                    response.KeepAlive = false;
                     response.StatusCode = 401;
                     response.AddHeader("WWW-Authenticate", string.Format("Digest realm=\"{0}\", nonce=\"{1}\", qop=\"auth\", algorithm=MD5", Realm, nonce));
                     return;
