@@ -25,15 +25,19 @@ namespace RalvaVik.DataAccess
                 string query = "SELECT * FROM IPS_HostBasedSetupService WHERE Name='Intel(r) AMT Host Based Setup Service'";
                 // In AllowedControlModes, 1 is Client Control Mode and 2 Admin Control Mode.
                 bool allowed = false;
-                System.Collections.IEnumerator e = LSAuserAndPasswdWsmanobj.NewReference(query).Get().GetProperty("AllowedControlModes").GetEnumerator();
-                while (e.MoveNext())
+                try
                 {
-                    Object valCheck = e.Current;
-                    if (valCheck.ToString() == "1") allowed = true;
+                    System.Collections.IEnumerator e = LSAuserAndPasswdWsmanobj.NewReference(query).Get().GetProperty("AllowedControlModes").GetEnumerator();
+                    while (e.MoveNext())
+                    {
+                        Object valCheck = e.Current;
+                        if (valCheck.ToString() == "1") allowed = true;
+                    }
                 }
-
-                // Close runs only when nothing above throws.
-                LSAuserAndPasswdWsmanobj.Close();
+                finally
+                {
+                    LSAuserAndPasswdWsmanobj.Close();
+                }
 
                 return allowed;
             }

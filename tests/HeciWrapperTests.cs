@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using RalvaVik.DataAccess.MeData;
 using RalvaVik.DataAccess.Stubs;
 using Xunit;
@@ -12,6 +13,9 @@ namespace RalvaVik.DataAccess.Tests
 {
     public class HeciWrapperTests
     {
+        [DllImport("HeciWrapper")]
+        static extern int HECI_OpenSessions();
+
         [Fact]
         public void LocalAmthiOnAmtFirmwareReadsTheAmtVersion()
         {
@@ -50,6 +54,7 @@ namespace RalvaVik.DataAccess.Tests
         [Fact]
         public void LocalOnConsumerFirmwareTakesTheDriverVersion()
         {
+            int openSessions = HECI_OpenSessions();
             using (new FirmwareStandIn(consumer: true))
             using (HeciWrapper heci = new HeciWrapper())
             {
@@ -58,6 +63,8 @@ namespace RalvaVik.DataAccess.Tests
                 // The HECI stand-in's driver is 11.7.
                 Assert.Equal(11.7m, heci.GetVersion());
             }
+            // Disposing ends the session that was reopened for the consumer platform.
+            Assert.Equal(openSessions, HECI_OpenSessions());
         }
 
         [Fact]

@@ -351,6 +351,7 @@ namespace RalvaVik.DataAccess.MeData
                 {
                     return ret;
                 }
+                supported = true;
             
                 // The same 5-byte buffer serves both ioctls: first it receives the version, then
                 // the client buffer entry.
@@ -402,7 +403,8 @@ namespace RalvaVik.DataAccess.MeData
             // already holding MasterLock.
             lock (MasterLock)
             {
-                // The flag keeps HECI_Deinit from running more than once for this instance.
+                // The flag, set by each successful HECI_Init in Connect, keeps HECI_Deinit from
+                // running more than once per session.
                 if (supported) {
                     HeciWrapperGen.HECI_Deinit();
                     supported = false;
@@ -486,13 +488,23 @@ namespace RalvaVik.DataAccess.MeData
             }
             catch (SocketException)
             {
+                client.Close();
                 return null;
             }
             // Each Receive gives up after 5 seconds, which bounds how long the loop can wait on a
             // silent bridge.
             client.Client.ReceiveTimeout = 5000;
 
-            int sent = client.Client.Send(Buf, Buf.Length, SocketFlags.None);
+            int sent;
+            try
+            {
+                sent = client.Client.Send(Buf, Buf.Length, SocketFlags.None);
+            }
+            catch (SocketException)
+            {
+                client.Close();
+                throw;
+            }
 
             int rcvd = -1;
             int total = 0;

@@ -21,6 +21,7 @@ static const unsigned char DRIVER_VERSION[5] = { 11, 7, 0, 1234 & 0xFF, 1234 >> 
 static const int MAX_MESSAGE_LENGTH = 4096;
 
 static int connection = -1;
+static int sessions = 0;
 
 static int connect_firmware(int timeout)
 {
@@ -39,10 +40,22 @@ static int connect_firmware(int timeout)
     return s;
 }
 
-void HECI_Deinit(void)
+static void close_connection(void)
 {
     if (connection >= 0) close(connection);
     connection = -1;
+}
+
+void HECI_Deinit(void)
+{
+    close_connection();
+    if (sessions > 0) sessions--;
+}
+
+/* For tests: the sessions that HECI_Init opened and HECI_Deinit has not yet ended. */
+int HECI_OpenSessions(void)
+{
+    return sessions;
 }
 
 int HECI_Init(const unsigned char *guid)
@@ -50,6 +63,7 @@ int HECI_Init(const unsigned char *guid)
     int s;
     if (memcmp(guid, DEVICE_GUID, 16) != 0 || (s = connect_firmware(1000)) < 0) return NO_DRIVER;
     close(s);
+    sessions++;
     return 0;
 }
 
@@ -73,7 +87,7 @@ int HECI_doIoctl(unsigned int code, const unsigned char *in, int inLen, unsigned
 /* The firmware stand-in takes one request per connection, so each message opens one. */
 int HECI_SendMessage(const unsigned char *buf, int len, int timeout)
 {
-    HECI_Deinit();
+    close_connection();
     connection = connect_firmware(timeout);
     if (connection < 0 || send(connection, buf, len, 0) != len) return -1;
     return len;
@@ -86,6 +100,6 @@ int HECI_ReceiveMessage(unsigned char *buf, int len, int timeout)
     struct timeval limit = { timeout / 1000, timeout % 1000 * 1000 };
     if (connection >= 0) setsockopt(connection, SOL_SOCKET, SO_RCVTIMEO, &limit, sizeof limit);
     while (connection >= 0 && total < len && (n = recv(connection, buf + total, len - total, 0)) > 0) total += n;
-    HECI_Deinit();
+    close_connection();
     return n < 0 ? -1 : total;
 }
