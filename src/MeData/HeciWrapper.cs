@@ -495,10 +495,9 @@ namespace RalvaVik.DataAccess.MeData
             // silent bridge.
             client.Client.ReceiveTimeout = 5000;
 
-            int sent;
             try
             {
-                sent = client.Client.Send(Buf, Buf.Length, SocketFlags.None);
+                client.Client.Send(Buf, Buf.Length, SocketFlags.None);
             }
             catch (SocketException)
             {
@@ -530,10 +529,9 @@ namespace RalvaVik.DataAccess.MeData
                     // size so trailing unused bytes are not returned.
                     if (total >= resplength)
                     {
-                        int datatoreturn = resplength;
-                        if (recvbuffer.Length == datatoreturn) break;
-                        byte[] recvbuffer2 = new byte[datatoreturn];
-                        Array.Copy(recvbuffer, recvbuffer2, datatoreturn);
+                        if (recvbuffer.Length == resplength) break;
+                        byte[] recvbuffer2 = new byte[resplength];
+                        Array.Copy(recvbuffer, recvbuffer2, resplength);
                         recvbuffer = recvbuffer2;
                         break;
                     }
