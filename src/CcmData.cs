@@ -30,8 +30,7 @@ namespace RalvaVik.DataAccess
                     System.Collections.IEnumerator e = LSAuserAndPasswdWsmanobj.NewReference(query).Get().GetProperty("AllowedControlModes").GetEnumerator();
                     while (e.MoveNext())
                     {
-                        Object valCheck = e.Current;
-                        if (valCheck.ToString() == "1") allowed = true;
+                        if (e.Current.ToString() == "1") allowed = true;
                     }
                 }
                 finally
